@@ -1,4 +1,3 @@
-using CybeLor.AppSuite.Data;
 using CybeLor.Collections;
 using Microsoft.Extensions.Logging;
 using Resources;
@@ -229,7 +228,13 @@ namespace CybeLor.AppSuite
 	/// Proprietary application of App Suite.
 	/// </summary>
 	public abstract class ProprietaryAppSuiteApplication : AppSuiteApplication, IProprietaryApplication
-	{ }
+	{
+		/// <summary>
+		/// Initialize new <see cref="ProprietaryAppSuiteApplication"/> instance and prepare the native helper.
+		/// </summary>
+		protected ProprietaryAppSuiteApplication() =>
+			AspHelper.Prepare();
+	}
 }
 
 namespace Resources

@@ -1,0 +1,8 @@
+namespace CybeLor
+{
+	/// <summary>
+	/// Application.
+	/// </summary>
+	public interface IApplication
+	{ }
+}

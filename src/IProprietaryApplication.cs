@@ -1,0 +1,8 @@
+namespace CybeLor.AppSuite
+{
+	/// <summary>
+	/// Proprietary application.
+	/// </summary>
+	public interface IProprietaryApplication : IApplication
+	{ }
+}
